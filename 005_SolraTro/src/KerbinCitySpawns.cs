@@ -16,6 +16,10 @@ namespace SolraTro
         private Dictionary<Vector2Int, List<GameObject>> loadedChunks = new Dictionary<Vector2Int, List<GameObject>>();
         private const float chunkSizeDegrees = 0.76f;
         private string chunkPath;
+        /// <summary>
+        /// Y spin shared by every building model; read by the chunk controller of the other city version.
+        /// </summary>
+        public static float globalModelRotationY = 0f;
 
         // Hardcoded paths with the NorvoRo prefix
         private string modelDirectory = "NorvoRo/Plugins/Building/";
@@ -442,6 +446,7 @@ namespace SolraTro
     {
         public int chunkX;
         public int chunkY;
+        public bool isDestroyed;
         public List<BuildingData> buildings = new List<BuildingData>();
     }
 

@@ -210,6 +210,13 @@ namespace WELDERA
             EvaluateSelectedTarget();
         }
 
+        private void SetSliderRange(string fieldName, int count)
+        {
+            // The flight slider's maximum becomes the list count, so value N can pick entry N.
+            UI_FloatRange range = this.Fields[fieldName].uiControlFlight as UI_FloatRange;
+            if (range != null) range.maxValue = count;
+        }
+
         private void OnKscSliderChanged(BaseField field, object oldValue)
         {
             if (kscSlider > 0)
