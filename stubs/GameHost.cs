@@ -615,6 +615,14 @@ PART
         public static List<string> PrintScreen()
         {
             var lines = new List<string>(ImmediateGui.Screen);
+            // Cameras that fill the screen with a colour, and the video each one shows.
+            foreach (var cam in Object.FindObjectsOfType<Camera>().Where(c => c.enabled && c.clearFlags == CameraClearFlags.SolidColor))
+            {
+                var video = Object.FindObjectsOfType<UnityEngine.Video.VideoPlayer>().FirstOrDefault(v => v.isPlaying && v.targetCamera == cam);
+                var col = cam.backgroundColor;
+                lines.Add("camera " + cam.name + " (depth " + cam.depth.ToString(CultureInfo.InvariantCulture) + ") fills the screen with RGB(" + col.r + "," + col.g + "," + col.b + ")" +
+                          (video != null ? ", showing video " + Path.GetFileName(video.url) : ""));
+            }
             if (ApplicationLauncher.Instance != null)
                 lines.Add("toolbar: " + ApplicationLauncher.Instance.buttons.Count + " button(s)" +
                           string.Concat(ApplicationLauncher.Instance.buttons.Select(b => b.on ? " [on]" : " [off]")));

@@ -31,6 +31,8 @@ public class IntroPlayerMod : MonoBehaviour
             return;
         }
         hasRun = true;
+        // Kept across scene loads like its camera and player, so the delay, skip keys and cleanup go on.
+        DontDestroyOnLoad(this);
 
         Debug.Log("[IntroPlayerMod] Initialized priority boot. Starting black screen buffer...");
 

@@ -182,7 +182,16 @@ namespace UnityEngine
         public bool loop { get; set; }
         public float volume { get; set; } = 1f;
         public bool isPlaying { get; private set; }
-        public void Play() { isPlaying = clip != null; }
-        public void Stop() { isPlaying = false; }
+        /// <summary>The stand-in prints the sound it starts and stops.</summary>
+        public void Play()
+        {
+            isPlaying = clip != null;
+            if (isPlaying) StandIn.Engine.Print("[FX] sound " + clip.name + " playing" + (loop ? " in a loop" : "") + " at volume " + volume.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
+        }
+        public void Stop()
+        {
+            if (isPlaying) StandIn.Engine.Print("[FX] sound " + clip.name + " stopped");
+            isPlaying = false;
+        }
     }
 }
