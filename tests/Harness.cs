@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -34,14 +36,28 @@ public static class Harness
         return dir;
     }
 
-    /// <summary>A later run of the game on the same folder.</summary>
+    /// <summary>The plug-in's statics as a new process has them, read once before any test runs the plug-in:
+    /// plain values, and the items of static collections.</summary>
+    private static readonly List<(FieldInfo field, object value, object[] items)> initial =
+        Plugin.GetTypes().Where(t => !t.ContainsGenericParameters)
+            .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            .Where(f => !f.IsLiteral)
+            .Select(f => (f, f.GetValue(null), f.GetValue(null) is IEnumerable e && !(e is string) ? e.Cast<object>().ToArray() : null))
+            .ToList();
+
+    /// <summary>A later run of the game on the same folder, with the plug-in's statics as they were at first.</summary>
     public static void Restart(string dir)
     {
-        foreach (var type in Plugin.GetTypes().Where(t => !t.ContainsGenericParameters))
+        foreach (var (field, value, items) in initial)
         {
-            foreach (var f in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsLiteral && !f.IsInitOnly))
-                f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
-            type.TypeInitializer?.Invoke(null, null);
+            if (!field.IsInitOnly) field.SetValue(null, value);
+            if (items == null || value == null) continue;
+            value.GetType().GetMethod("Clear").Invoke(value, null);
+            foreach (var item in items)
+            {
+                if (value is IDictionary d) d.Add(item.GetType().GetProperty("Key").GetValue(item), item.GetType().GetProperty("Value").GetValue(item));
+                else value.GetType().GetMethod("Add", new[] { item.GetType() }).Invoke(value, new[] { item });
+            }
         }
         Engine.LogWriter = null;
         GameHost.Start(dir, Plugin);

@@ -22,9 +22,6 @@ public class SuitTests
     {
         return Harness.NewGame(d =>
         {
-            // Harness.Restart can't re-run static initialisers on this runtime, so the library's lists are emptied here.
-            SuitLibrary.Suits.Clear();
-            SuitLibrary.StockTextureNames.RemoveRange(1, SuitLibrary.StockTextureNames.Count - 1);
             if (!suits) return;
             Harness.Write(d, Plugins + "customeva/orangeSuite_diffuse_red.png", Png(4));
             Harness.Write(d, Plugins + "orangeSuite_diffuse_RED.png", Png(8));
