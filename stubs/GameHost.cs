@@ -37,7 +37,7 @@ namespace StandIn
             ("SpaceCenter/MissionControl", -150, -350, new Vector3(50, 30, 50)),
         };
 
-        /// <summary>The game's own parts that sessions and tests build vessels from; batteryBank holds 1000 charge; kerbalEVA is a kerbal on EVA.</summary>
+        /// <summary>The game's own parts that sessions and tests build vessels from; kerbalEVA is a kerbal on EVA.</summary>
         private const string StockParts = @"
 PART
 {
