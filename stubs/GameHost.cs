@@ -59,6 +59,17 @@ PART
 }
 PART
 {
+    name = batteryBank
+    mass = 0.05
+    crashTolerance = 8
+    RESOURCE
+    {
+        name = ElectricCharge
+        amount = 1000
+    }
+}
+PART
+{
     name = kerbalEVA
     mass = 0.09
     crashTolerance = 12
