@@ -259,6 +259,8 @@ PART
             foreach (var pv in game.flightState.protoVessels) flight.AddNode(pv.node);
             var roster = node.AddNode("ROSTER");
             foreach (var c in game.CrewRoster.Crew) roster.AddNode("KERBAL").AddValue("name", c.name);
+            var ruins = node.AddNode("DESTRUCTIBLES");
+            foreach (var id in demolished) ruins.AddValue("demolished", id);
             string path = SavePath(HighLogic.SaveFolder);
             root.Save(path);
             Engine.Print("[HOST] game saved to saves/" + HighLogic.SaveFolder + "/persistent.sfs");
@@ -276,6 +278,9 @@ PART
                 foreach (var v in node.GetNode("FLIGHTSTATE")?.GetNodes("VESSEL") ?? new ConfigNode[0]) game.flightState.protoVessels.Add(new ProtoVessel(v, game));
                 foreach (var k in node.GetNode("ROSTER")?.GetNodes("KERBAL") ?? new ConfigNode[0]) game.CrewRoster.GetOrAdd(k.GetValue("name"));
             }
+            // The facilities stand as the save left them: a new game has them all intact.
+            demolished.Clear();
+            demolished.UnionWith(node?.GetNode("DESTRUCTIBLES")?.GetValues("demolished") ?? new string[0]);
             liveScenarios.Clear();
             HighLogic.CurrentGame = game;
             HighLogic.SaveFolder = folder;
@@ -618,7 +623,24 @@ PART
             if (ApplicationLauncher.Instance != null)
                 lines.Add("toolbar: " + ApplicationLauncher.Instance.buttons.Count + " button(s)" +
                           string.Concat(ApplicationLauncher.Instance.buttons.Select(b => b.on ? " [on]" : " [off]")));
+            if (HighLogic.LoadedSceneIsFlight)
+            {
+                lines.Add("vessels: " + Counted(FlightGlobals.Vessels.Where(v => v != null).Select(v => v.vesselName)));
+                lines.Add("drawn: " + Counted(Engine.FindAll<Renderer>().Where(r => r.enabled).Select(Owner).Distinct().Select(o => o.name.Replace("(Clone)", ""))));
+            }
             return lines;
+        }
+
+        /// <summary>What a renderer is drawn for: its part, vessel or facility, else its own object.</summary>
+        private static GameObject Owner(Renderer r)
+        {
+            var owner = (Component)r.GetComponentInParent<Part>() ?? (Component)r.GetComponentInParent<Vessel>() ?? r.GetComponentInParent<DestructibleBuilding>();
+            return owner != null ? owner.gameObject : r.gameObject;
+        }
+
+        private static string Counted(IEnumerable<string> names)
+        {
+            return string.Join(", ", names.GroupBy(n => n).OrderBy(g => g.Key, StringComparer.Ordinal).Select(g => g.Count() > 1 ? g.Key + " x" + g.Count() : g.Key));
         }
     }
 }

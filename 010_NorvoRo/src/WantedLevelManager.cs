@@ -206,7 +206,7 @@ namespace NorvoRo
             ClearAllChasers();
             if (target != null && target.loaded && target.parts != null)
             {
-                foreach (Part p in target.parts)
+                foreach (Part p in target.parts.ToArray())
                 {
                     if (p != null) p.Die();
                 }
