@@ -232,7 +232,7 @@ PART
                 go.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("KSP/Diffuse")) };
                 var building = go.AddComponent<DestructibleBuilding>();
                 building.id = f.id;
-                if (demolished.Contains(f.id)) building.Demolish();
+                if (demolished.Contains(f.id)) building.StandAsRuins();
             }
         }
 

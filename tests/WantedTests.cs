@@ -9,8 +9,6 @@ public class WantedTests
     private static Vessel Start(string parts = "mk1pod", System.Action<string> prepare = null)
     {
         Harness.NewGame(prepare);
-        // The harness nulls the plug-in's statics, and the runtime does not run a type initializer twice.
-        WantedLevelManager.ActiveChasers = new System.Collections.Generic.List<GameObject>();
         GameHost.LoadScene(GameScenes.FLIGHT);
         var v = GameHost.SpawnVessel("X", parts.Split(','), "Kerbin", GameHost.KscLatitude, GameHost.KscLongitude, 0);
         Engine.RunFrames(1);

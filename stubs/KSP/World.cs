@@ -236,10 +236,16 @@ public class DestructibleBuilding : MonoBehaviour
     public void Demolish()
     {
         if (destroyedState) return;
-        destroyedState = true;
-        GameHost.demolished.Add(id);
+        StandAsRuins();
         GameEvents.OnKSCStructureCollapsing.Fire(this);
         Engine.Print("[HOST] facility " + id + " demolished");
+    }
+
+    /// <summary>The ruins of a facility demolished earlier in the save.</summary>
+    internal void StandAsRuins()
+    {
+        destroyedState = true;
+        GameHost.demolished.Add(id);
         foreach (var r in GetComponentsInChildren<Renderer>(true)) r.enabled = false;
     }
 }
