@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 using StandIn;
 using Xunit;
 
@@ -41,10 +42,20 @@ public static class Harness
         {
             foreach (var f in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsLiteral && !f.IsInitOnly))
                 f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
-            type.TypeInitializer?.Invoke(null, null);
+            if (type.TypeInitializer != null) RunInitializer(type);
         }
         Engine.LogWriter = null;
         GameHost.Start(dir, Plugin);
+    }
+
+    /// <summary>Runs the type's static initializer again: reflection's Invoke skips one that has already run.</summary>
+    private static void RunInitializer(Type type)
+    {
+        var init = new DynamicMethod("init", null, Type.EmptyTypes, type, true);
+        var il = init.GetILGenerator();
+        il.Emit(OpCodes.Call, type.TypeInitializer);
+        il.Emit(OpCodes.Ret);
+        init.Invoke(null, null);
     }
 
     public static bool Logged(string text) { return Engine.Log.Any(l => l.Contains(text)); }
