@@ -76,6 +76,7 @@ public static class Program
                 break;
             case "active": GameHost.SetActiveVessel(V(w[1])); break;
             case "target": FlightGlobals.ActiveVessel.targetObject = w[1] == "none" ? null : V(w[1]); break;
+            case "sas": V(w[1]).ActionGroups[KSPActionGroup.SAS] = w[2] == "on"; break;
             case "button": GameHost.PressButton(GameHost.FindPart(V(w[1]), w[2]), string.Join(" ", w.Skip(3))); break;
             case "action": GameHost.FireAction(GameHost.FindPart(V(w[1]), w[2]), string.Join(" ", w.Skip(3))); break;
             case "set": GameHost.SetField(GameHost.FindPart(V(w[1]), w[2]), w[3], w[4]); break;
