@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using StandIn;
 using UnityEngine;
@@ -14,8 +13,6 @@ public class TurretTests
     static void Flight(string partCfg = null)
     {
         Harness.NewGame(partCfg == null ? null : d => Harness.Write(d, "GameData/T/t.cfg", Encoding.ASCII.GetBytes("PART\n{\n" + partCfg + "\n}\n")));
-        // Harness.Restart leaves static fields null (the type initializer does not run again).
-        foreach (var f in typeof(TurretBullet).GetFields(BindingFlags.NonPublic | BindingFlags.Static)) f.SetValue(null, System.Activator.CreateInstance(f.FieldType));
         GameHost.LoadScene(GameScenes.FLIGHT);
     }
 
