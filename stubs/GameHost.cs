@@ -360,13 +360,18 @@ PART
             vessel.vesselType = type;
             vessel.mainBody = body;
             Part previous = null;
-            foreach (var partName in partNames)
+            foreach (var entry in partNames)
             {
-                var part = BuildPart(partName);
-                part.parent = previous;
+                // NAME@N hangs the part beside part N; otherwise it stacks on the part before.
+                var at = entry.Split('@');
+                var part = BuildPart(at[0]);
+                part.parent = at.Length > 1 ? vessel.parts[int.Parse(at[1])] : previous;
+                part.offset = at.Length > 1
+                    ? part.parent.offset + new Vector3(2f * (1 + vessel.parts.Count(p => p.parent == part.parent && p.offset.y == part.parent.offset.y)), 0, 0)
+                    : new Vector3(0, previous == null ? 0 : 2f + vessel.parts.Max(p => p.offset.y), 0);
                 part.vessel = vessel;
                 vessel.parts.Add(part);
-                previous = part;
+                if (at.Length == 1) previous = part;
             }
             vessel.rootPart = vessel.parts.FirstOrDefault();
             foreach (var kerbal in crew ?? new string[0])
@@ -395,10 +400,10 @@ PART
             alt = Math.Max(alt, body.TerrainHeight(lat, lon) + 1);
             var rotation = Quaternion.FromToRotation(Vector3.up, body.GetRelSurfaceNVector(lat, lon));
             Vector3 basePos = body.GetWorldSurfacePosition(lat, lon, alt);
-            for (int i = 0; i < vessel.parts.Count; i++)
+            foreach (var p in vessel.parts)
             {
-                vessel.parts[i].transform.position = basePos + rotation * new Vector3(0, 2f * i, 0);
-                vessel.parts[i].transform.rotation = rotation;
+                p.transform.position = basePos + rotation * (p.offset - vessel.rootPart.offset);
+                p.transform.rotation = rotation;
             }
             vessel.transform.position = basePos;
             vessel.transform.rotation = rotation;

@@ -181,6 +181,8 @@ public class Part : MonoBehaviour
     public readonly List<PartResource> Resources = new List<PartResource>();
     public List<PartModule> Modules { get { return GetComponents<PartModule>().ToList(); } }
     internal bool dead;
+    /// <summary>Where the part sits in its vessel as spawned, in the vessel's frame.</summary>
+    internal Vector3 offset;
 
     public Transform FindModelTransform(string childName)
     {
