@@ -138,7 +138,7 @@ namespace StandIn
             destroys.RemoveAll(d => d.Key.destroyed);
         }
 
-        internal static Object Clone(Object original, Transform parent, bool unused, Tuple<Vector3, Quaternion> pose)
+        internal static Object Clone(Object original, Transform parent, Tuple<Vector3, Quaternion> pose)
         {
             if (original is GameObject go)
             {
@@ -148,7 +148,7 @@ namespace StandIn
                 if (copy.activeInHierarchy) AwakeTree(copy);
                 return copy;
             }
-            if (original is Component c) return ((GameObject)Clone(c.gameObject, parent, unused, pose)).components[c.gameObject.components.IndexOf(c)];
+            if (original is Component c) return ((GameObject)Clone(c.gameObject, parent, pose)).components[c.gameObject.components.IndexOf(c)];
             throw new NotSupportedException("Instantiate of " + original.GetType().Name);
         }
 
@@ -181,8 +181,6 @@ namespace StandIn
             Step(co);
             return co;
         }
-
-        internal static void StopCoroutines(MonoBehaviour owner) { coroutines.RemoveAll(co => co.owner == owner); }
 
         private static void Step(Coroutine co)
         {

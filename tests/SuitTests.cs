@@ -40,7 +40,7 @@ public class SuitTests
 
     private static Material Body(string kerbal)
     {
-        return Object.FindObjectsOfType<SkinnedMeshRenderer>().First(r => r.transform.parent.gameObject.name == "kerbal " + kerbal).sharedMaterial;
+        return Object.FindObjectsOfType<SkinnedMeshRenderer>().First(r => r.transform.parent.gameObject.name == "kerbal " + kerbal).sharedMaterials[0];
     }
 
     private static void Choose(string kerbal, string suit)
@@ -151,7 +151,7 @@ public class SuitTests
         Assert.Same(SuitLibrary.Suits["red"], Body("Bill").mainTexture);
         Assert.Same(vintage, Body("Bob").mainTexture);
         Assert.All(Object.FindObjectsOfType<MeshRenderer>().Where(r => r.gameObject.name == "helmet"),
-            r => Assert.Equal("kerbalHelmetGrey", r.sharedMaterial.mainTexture.name));
+            r => Assert.Equal("kerbalHelmetGrey", r.sharedMaterials[0].mainTexture.name));
 
         Choose("Jebediah", "ghost");
         Choose("Bill", null);

@@ -227,7 +227,6 @@ public class ConfigNode
     public ConfigNode AddNode(ConfigNode node) { nodes.Add(node); return node; }
     public ConfigNode GetNode(string nodeName) { return nodes.FirstOrDefault(n => n.name == nodeName); }
     public ConfigNode[] GetNodes(string nodeName) { return nodes.Where(n => n.name == nodeName).ToArray(); }
-    public bool HasNode(string nodeName) { return nodes.Any(n => n.name == nodeName); }
 
     /// <summary>Reads a file into a root node; null when the file can't be read.</summary>
     public static ConfigNode Load(string path)

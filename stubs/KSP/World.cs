@@ -335,7 +335,6 @@ namespace KSP.UI.Screens
         public static bool Ready { get; internal set; }
         public static ApplicationLauncher Instance { get; internal set; }
         internal readonly List<ApplicationLauncherButton> buttons = new List<ApplicationLauncherButton>();
-        public IReadOnlyList<ApplicationLauncherButton> Buttons { get { return buttons; } }
 
         public ApplicationLauncherButton AddModApplication(Callback onTrue, Callback onFalse, Callback onHover, Callback onHoverOut,
             Callback onEnable, Callback onDisable, AppScenes visibleInScenes, Texture texture)

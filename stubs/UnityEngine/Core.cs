@@ -40,11 +40,11 @@ namespace UnityEngine
         public static void Destroy(Object obj, float delay) { Engine.Destroy(obj, delay); }
         public static void DontDestroyOnLoad(Object obj) { Engine.KeepOnLoad(obj); }
         public static T[] FindObjectsOfType<T>() where T : Object { return Engine.FindAll<T>(); }
-        public static T Instantiate<T>(T original) where T : Object { return (T)Engine.Clone(original, null, false, null); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Engine.Clone(original, parent, false, null); }
+        public static T Instantiate<T>(T original) where T : Object { return (T)Engine.Clone(original, null, null); }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Engine.Clone(original, parent, null); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            return (T)Engine.Clone(original, null, false, Tuple.Create(position, rotation));
+            return (T)Engine.Clone(original, null, Tuple.Create(position, rotation));
         }
         public override string ToString() { return name; }
     }
@@ -149,7 +149,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) { return Engine.StartCoroutine(this, routine); }
-        public void StopAllCoroutines() { Engine.StopCoroutines(this); }
     }
 
     public class Transform : Component

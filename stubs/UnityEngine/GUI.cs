@@ -138,8 +138,6 @@ namespace StandIn
 
         /// <summary>The lines that the last pass drew, indented inside windows.</summary>
         public static IReadOnlyList<string> Screen { get; private set; } = new List<string>();
-        /// <summary>False when the last click found no control that starts with its text.</summary>
-        public static bool LastClickHit { get; private set; } = true;
 
         public static void Click(string textStart) { pendingClick = textStart; clicked = false; }
         public static void Scroll(float deltaY, float x = 960, float y = 540)
@@ -154,7 +152,6 @@ namespace StandIn
             Screen = new List<string>();
             pendingClick = null;
             pendingScroll = null;
-            LastClickHit = true;
             GUI.skin = new GUISkin();
         }
 
@@ -180,11 +177,7 @@ namespace StandIn
         internal static void EndPass()
         {
             Screen = pass;
-            if (pendingClick != null)
-            {
-                LastClickHit = clicked;
-                if (!clicked) Engine.Print("[HOST] no control on screen starts with \"" + pendingClick + "\"");
-            }
+            if (pendingClick != null && !clicked) Engine.Print("[HOST] no control on screen starts with \"" + pendingClick + "\"");
             pendingClick = null;
             pendingScroll = null;
         }

@@ -35,7 +35,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) { pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) { return pixels[y * width + x]; }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) pixels = null; }
 
@@ -66,7 +65,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
 
         public Material[] sharedMaterials { get { return shared.ToArray(); } set { shared = value.ToArray(); instanced = false; } }
-        public Material sharedMaterial { get { return shared.FirstOrDefault(); } set { sharedMaterials = new[] { value }; } }
 
         /// <summary>The first read makes per-renderer copies, named "(Instance)", as the engine does.</summary>
         public Material[] materials
