@@ -135,11 +135,6 @@ public class ArchivesTests
         Assert.Null(ArchiveSaveData.Instance);
     }
 
-    /// <summary>A PNG header of the given size: all the images the tests need.</summary>
-    private static byte[] Png(int w, int h)
-    {
-        return new byte[] { 0x89, 0x50, 0x4E, 0x47, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82, 0, 0, (byte)(w >> 8), (byte)w, 0, 0, (byte)(h >> 8), (byte)h };
-    }
 
     /// <summary>The space centre on a game whose sets are given, the viewer opened on the list.</summary>
     private static void Open(string list, int[] jeb, int[] history)
@@ -172,8 +167,8 @@ public class ArchivesTests
     {
         Harness.NewGame(dir =>
         {
-            foreach (int n in new[] { 3, 7, 12 }) Harness.Write(dir, Files + n + ".png", Png(n, 1));
-            Harness.Write(dir, Files + "history4.png", Png(4, 4));
+            foreach (int n in new[] { 3, 7, 12 }) Harness.Write(dir, Files + n + ".png", Harness.Png(n, 1));
+            Harness.Write(dir, Files + "history4.png", Harness.Png(4, 4));
         });
         Open("Jebediah Files", new[] { 12, 3, 7 }, new[] { 4 });
         Assert.Contains("Zoom: 100%\n  <image  3x1 drawn 3x1>\n  [< Previous]\n  Unlocked File #3 (1 of 3)", Click("< Previous"));
@@ -203,7 +198,7 @@ public class ArchivesTests
     [Fact]
     public void ZoomButtonsFitAndScrollWheelScaleTheImageWithinLimits()
     {
-        Harness.NewGame(dir => Harness.Write(dir, Files + "1.png", Png(1500, 1000)));
+        Harness.NewGame(dir => Harness.Write(dir, Files + "1.png", Harness.Png(1500, 1000)));
         Open("Jebediah Files", new[] { 1 }, new int[0]);
         Assert.Contains("Zoom: 50%\n  <image  1500x1000 drawn 750x500>", string.Join("\n", ImmediateGui.Screen));
         Assert.Contains("Zoom: 60%", Click("+"));

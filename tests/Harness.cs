@@ -73,6 +73,12 @@ public static class Harness
         return path;
     }
 
+    /// <summary>A PNG's signature and IHDR header with the given width and height: all the images the tests need.</summary>
+    public static byte[] Png(int w, int h)
+    {
+        return new byte[] { 0x89, 0x50, 0x4E, 0x47, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82, 0, 0, (byte)(w >> 8), (byte)w, 0, 0, (byte)(h >> 8), (byte)h };
+    }
+
     private static void Copy(string from, string to)
     {
         Directory.CreateDirectory(to);

@@ -10,12 +10,6 @@ public class SuitTests
 {
     private const string Plugins = "GameData/NorvoRo/Plugins/";
 
-    /// <summary>A PNG's signature and IHDR header with the given width and height.</summary>
-    private static byte[] Png(int size)
-    {
-        return new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, (byte)size, 0, 0, 0, (byte)size };
-    }
-
     /// <summary>A game with the user's suits: red (4 px) in customeva and an 8 px RED in Plugins; blue in customeva
     /// is not a PNG, blue (16 px) in Plugins; stocknames.txt names futureSuit, a blank line and a // line.</summary>
     private static string Game(bool suits = true)
@@ -23,10 +17,10 @@ public class SuitTests
         return Harness.NewGame(d =>
         {
             if (!suits) return;
-            Harness.Write(d, Plugins + "customeva/orangeSuite_diffuse_red.png", Png(4));
-            Harness.Write(d, Plugins + "orangeSuite_diffuse_RED.png", Png(8));
+            Harness.Write(d, Plugins + "customeva/orangeSuite_diffuse_red.png", Harness.Png(4, 4));
+            Harness.Write(d, Plugins + "orangeSuite_diffuse_RED.png", Harness.Png(8, 8));
             Harness.Write(d, Plugins + "customeva/orangeSuite_diffuse_blue.png", Encoding.ASCII.GetBytes("not a png"));
-            Harness.Write(d, Plugins + "orangeSuite_diffuse_blue.png", Png(16));
+            Harness.Write(d, Plugins + "orangeSuite_diffuse_blue.png", Harness.Png(16, 16));
             Harness.Write(d, Plugins + "customeva/stocknames.txt", Encoding.ASCII.GetBytes("futureSuit\n\n// vintageSuit\n"));
         });
     }
