@@ -185,26 +185,24 @@ namespace UnityEngine
             var before = bodies.ToDictionary(b => b, b => b.transform.position);
             foreach (var rb in bodies) rb.Integrate(dt);
 
-            // Each collider's body and bounds are read once per step, not once per pair.
-            var colliders = Engine.FindAll<Collider>().Where(c => c.enabled && !c.isTrigger).Select(c =>
-            {
-                c.WorldBounds(out var min, out var max);
-                return (c, rb: c.attachedRigidbody, min, max);
-            }).ToArray();
+            var colliders = Engine.FindAll<Collider>().Where(c => c.enabled && !c.isTrigger).ToArray();
             var now = new HashSet<long>();
             var enters = new List<KeyValuePair<Collider, Collider>>();
             foreach (var a in colliders)
             {
-                if (a.rb == null || a.rb.isKinematic || !before.ContainsKey(a.rb)) continue;
-                var move = a.rb.transform.position - before[a.rb];
-                var half = (a.max - a.min) * 0.5f;
-                var start = (a.min + a.max) * 0.5f - move;
+                var ra = a.attachedRigidbody;
+                if (ra == null || ra.isKinematic || !before.ContainsKey(ra)) continue;
+                a.WorldBounds(out var amin, out var amax);
+                var move = ra.transform.position - before[ra];
+                var half = (amax - amin) * 0.5f;
+                var start = (amin + amax) * 0.5f - move;
                 foreach (var b in colliders)
                 {
-                    if (b.c == a.c || b.rb == a.rb) continue;
-                    if (!SegmentHitsBox(start, move, b.min - half, b.max + half, out _)) continue;
-                    long key = Key(a.c, b.c);
-                    if (now.Add(key) && !touching.Contains(key)) enters.Add(new KeyValuePair<Collider, Collider>(a.c, b.c));
+                    if (b == a || b.attachedRigidbody == ra) continue;
+                    b.WorldBounds(out var bmin, out var bmax);
+                    if (!SegmentHitsBox(start, move, bmin - half, bmax + half, out _)) continue;
+                    long key = Key(a, b);
+                    if (now.Add(key) && !touching.Contains(key)) enters.Add(new KeyValuePair<Collider, Collider>(a, b));
                 }
             }
             touching = now;
