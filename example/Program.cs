@@ -55,7 +55,13 @@ public static class Program
             case "hold": Engine.Hold(Key(w[1])); break;
             case "release": Engine.Release(Key(w[1])); break;
             case "press": Engine.Press(Key(w[1])); Engine.RunFrame(); break;
-            case "click": ImmediateGui.Click(rest); Engine.RunFrame(); break;
+            case "click":
+                // click TEXT@N clicks the N-th control (0 first) whose text starts with TEXT.
+                int at = rest.LastIndexOf('@');
+                if (at > 0 && int.TryParse(rest.Substring(at + 1), out int nth)) ImmediateGui.Click(rest.Substring(0, at), nth);
+                else ImmediateGui.Click(rest);
+                Engine.RunFrame();
+                break;
             case "scroll": ImmediateGui.Scroll((float)D(w[1])); Engine.RunFrame(); break;
             case "screen": foreach (var line in GameHost.PrintScreen()) Console.WriteLine("| " + line); break;
             case "toolbar": GameHost.ClickToolbar(w.Count > 1 ? int.Parse(w[1]) : 0); break;

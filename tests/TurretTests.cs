@@ -310,10 +310,11 @@ public class TurretTests
         var ahead = gun.part.transform.position + new Vector3(0, 0, 20);
         if (own) gun.vessel.parts[1].transform.position = ahead;
         else new GameObject("rock").AddComponent<BoxCollider>().transform.position = ahead;
+        At("T", ahead + new Vector3(0, 0, 60));
         Set(gun, "barrelCount", 1);
         Keys(1, KeyCode.KeypadEnter);
-        Engine.RunFrames(10);
-        Assert.Equal(own ? 1 : 0, Rounds);
+        Engine.RunFrames(20);
+        Assert.Equal(own, Harness.Logged("part fuelTank of T destroyed"));
         Assert.Equal(!own, Harness.Logged("power 2.83"));
         Assert.NotNull(gun.vessel.parts[1]);
     }

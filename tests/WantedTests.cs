@@ -24,7 +24,7 @@ public class WantedTests
     [InlineData(true, 200f)]
     public void ACollapseCountsAndScramblesAnInterceptorAheadFacingTheVessel(bool model, float speed)
     {
-        var v = Start(prepare: d => { if (model) Harness.Write(d, "GameData/NorvoRo/Assets/MIBOMBO.mu", new byte[0]); });
+        var v = Start(prepare: d => { if (!model) System.IO.File.Delete(System.IO.Path.Combine(d, "GameData/NorvoRo/Assets/MIBOMBO.mu")); });
         if (speed > 0) GameHost.SetVelocity(v, new Vector3(speed, 0, 0));
         Demolish("LaunchPad");
         Assert.True(Harness.Logged("[MSG] [DESTRUCTION #1]") && Harness.Logged("WANTED LEVEL: 1 STAR(S)"));

@@ -665,8 +665,8 @@ public class TurretBullet : MonoBehaviour
             if (Physics.Raycast(lastPosition, frameVec.normalized, out RaycastHit hit, frameDist + 0.2f, ~0, QueryTriggerInteraction.Ignore))
             {
                 ProcessHit(hit);
-                // lastPosition is left unchanged after a hit.
-                return;
+                // lastPosition moves on after a hit too, so a round that passed its own vessel casts
+                // its next ray from where it is now.
             }
         }
         

@@ -133,13 +133,15 @@ namespace StandIn
         private static List<string> pass = new List<string>();
         private static string pendingClick;
         private static bool clicked;
+        private static int skip;
         private static Vector2? pendingScroll;
         private static Vector2 scrollAt;
 
         /// <summary>The lines that the last pass drew, indented inside windows.</summary>
         public static IReadOnlyList<string> Screen { get; private set; } = new List<string>();
 
-        public static void Click(string textStart) { pendingClick = textStart; clicked = false; }
+        /// <summary>Clicks the index-th control (0 first) whose text starts with textStart, in the next pass.</summary>
+        public static void Click(string textStart, int index = 0) { pendingClick = textStart; skip = index; clicked = false; }
         public static void Scroll(float deltaY, float x = 960, float y = 540)
         {
             pendingScroll = new Vector2(0, deltaY);
@@ -160,7 +162,7 @@ namespace StandIn
         internal static bool Control(string shown, string text)
         {
             Draw(shown);
-            if (pendingClick == null || clicked || !text.StartsWith(pendingClick, StringComparison.Ordinal)) return false;
+            if (pendingClick == null || clicked || !text.StartsWith(pendingClick, StringComparison.Ordinal) || skip-- > 0) return false;
             clicked = true;
             return true;
         }
