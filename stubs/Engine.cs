@@ -105,7 +105,7 @@ namespace StandIn
         internal static void Destroy(Object obj, float delay)
         {
             if (ReferenceEquals(obj, null) || obj.destroyed) return;
-            if (!(obj is GameObject) && !(obj is Component)) { obj.destroyed = true; return; }
+            if (!(obj is GameObject) && !(obj is Component) && delay <= 0) { obj.destroyed = true; return; }
             destroys.Add(new KeyValuePair<Object, float>(obj, Time.time + delay));
         }
 
@@ -123,6 +123,7 @@ namespace StandIn
                 return;
             }
             if (obj is Transform) return;
+            if (!(obj is Component)) { obj.destroyed = true; return; }
             var comp = (Component)obj;
             if (comp is Behaviour b && b.awoken) Send(b, "OnDestroy");
             comp.destroyed = true;

@@ -71,8 +71,17 @@ public class CityTests
         Assert.All(Debris(), r => Assert.True(r.velocity.y > 0));
         Assert.Equal(b.data.lat, Read("Chunk_138_120.json").buildings.Single(d => d.isDestroyed).lat);
 
-        Start(true);
-        Assert.False(Buildings().Single(x => x.data.lat == b.data.lat).GetComponent<Renderer>().enabled);
+        v = Start(true);
+        var ruin = Buildings().Single(x => x.data.lat == b.data.lat);
+        Assert.False(ruin.GetComponent<Renderer>().enabled);
+        Assert.Equal(2, Debris().Length);
+        Assert.All(Debris(), r => Assert.InRange(Vector3.Distance(r.transform.position, ruin.transform.position), 0f, 10f));
+
+        GameHost.Place(v, Kerbin, 1.5, GameHost.KscLongitude, 6000);
+        Engine.RunFrames(2);
+        Assert.Empty(Debris());
+        GameHost.Place(v, Kerbin, 1.5, GameHost.KscLongitude, 0);
+        Engine.RunFrames(2);
         Assert.Equal(2, Debris().Length);
     }
 
@@ -108,5 +117,32 @@ public class CityTests
         GameHost.Place(v, Kerbin, 1.5, GameHost.KscLongitude + 0.76, 0);
         Engine.RunFrames(2);
         Assert.Equal(lats, Buildings().Select(b => b.data.lat).OrderBy(x => x));
+
+        // Leaving flight ends the spawner while the planet stays: its buildings go with it.
+        Object.Destroy(Object.FindObjectsOfType<KerbinCitySpawns>().Single().gameObject);
+        Engine.RunFrames(2);
+        Assert.Empty(Buildings());
+        Assert.Equal(new[] { v }, FlightGlobals.Vessels);
+    }
+
+    [Theory]
+    [InlineData(2.0, -74.5, true)]
+    [InlineData(2.2, -75.0, false)]
+    public void TheOtherVersionsChunkKeepsItsBuildingsStillAndALandlessChunkCannotBeHit(double lat, double lon, bool land)
+    {
+        Harness.NewGame();
+        GameHost.LoadScene(GameScenes.FLIGHT);
+        var site = new BuildingData { modelName = "buding1", lat = lat, lon = lon };
+        var chunk = new GameObject("chunk").AddComponent<NovaChunkController>();
+        chunk.kerbin = Kerbin;
+        chunk.modelDirectory = "NorvoRo/Plugins/Building/";
+        chunk.chunkData = new ChunkData { buildings = { site } };
+        chunk.SpawnBuildingInstance(site);
+        chunk.InitializeChunk();
+        var building = chunk.GetComponentInChildren<NovaBuildingRelay>();
+        var at = building.transform.position;
+        Engine.RunFrames(20);
+        Assert.Equal(at, building.transform.position);
+        Assert.Equal((land, land), (building.GetComponent<Renderer>().enabled, building.GetComponent<Collider>().enabled));
     }
 }

@@ -115,6 +115,8 @@ public class GuidedMissileTests
         Assert.True(m == null);
         Assert.Equal(targetSpeed > 0, jet.rootPart == null);
         Assert.Equal(targetSpeed > 0, GameHost.FindFacility("VehicleAssembly").IsIntact);
+        Engine.RunSeconds(6);
+        Assert.InRange(Camera.main.transform.localPosition.magnitude, 0f, 1e-3f);
     }
 
     [Fact]

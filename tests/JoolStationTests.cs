@@ -31,6 +31,10 @@ public class JoolStationTests
         SpaceCentre();
         Assert.True(Harness.Logged("[LOG] [WELDERA] Jool Station already exists in this save."));
         Assert.Single(Stations());
+
+        GameHost.LoadGame("other");
+        Engine.RunFrame();
+        Assert.Single(Stations());
     }
 
     [Fact]

@@ -68,12 +68,18 @@ public class MediaTests
         Assert.False(Harness.Logged("finished naturally"));
     }
 
-    [Fact]
-    public void IntroWithoutItsFileLogsTheErrorAndLeavesNoCamera()
+    [Theory]
+    [InlineData(null, "[ERR] [IntroPlayerMod] Intro video not found at: ")]
+    [InlineData("not a video", "[ERR] [IntroPlayerMod] Video player error: ")]
+    public void IntroWithoutAPlayableFileLogsTheErrorAndLeavesNoCamera(string bytes, string logged)
     {
-        Harness.NewGame(d => File.Delete(Path.Combine(d, Intro)));
-        Assert.True(Harness.Logged("[ERR] [IntroPlayerMod] Intro video not found at: "));
+        Harness.NewGame(d =>
+        {
+            if (bytes == null) File.Delete(Path.Combine(d, Intro));
+            else Harness.Write(d, Intro, Encoding.ASCII.GetBytes(bytes));
+        });
         Engine.RunSeconds(3);
+        Assert.True(Harness.Logged(logged));
         Assert.Empty(All<Camera>());
         Assert.Empty(All<IntroPlayerMod>());
         Assert.Empty(All<VideoPlayer>());

@@ -163,5 +163,6 @@ public class WantedTests
         Assert.Equal(fires ? 1 : 2, Chasers.Length);
         Assert.Equal(fires, Harness.Logged("EMP DISCHARGED! 1 INTERCEPTORS"));
         Assert.Equal(!fires, Harness.Logged("INSUFFICIENT CHARGE"));
+        Assert.Equal(fires ? 0 : charge, v.parts.Sum(p => p.Resources.Sum(r => r.amount)));
     }
 }

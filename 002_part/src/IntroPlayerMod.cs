@@ -99,6 +99,12 @@ public class IntroPlayerMod : MonoBehaviour
             }
 
             videoPlayer.loopPointReached += OnVideoFinished;
+            // A file that cannot be prepared ends the intro, so the black camera does not stay up.
+            videoPlayer.errorReceived += (VideoPlayer source, string message) =>
+            {
+                Debug.LogError("[IntroPlayerMod] Video player error: " + message);
+                CleanupAndExit();
+            };
 
             // Asynchronous preparation
             videoPlayer.Prepare();

@@ -4,8 +4,8 @@ using UnityEngine;
 
 namespace WeldeRa
 {
-    // Runs once in the Space Center scene
-    [KSPAddon(KSPAddon.Startup.SpaceCentre, true)]
+    // Runs each time the Space Center scene loads, so a save loaded later gets its station too
+    [KSPAddon(KSPAddon.Startup.SpaceCentre, false)]
     public class JoolStationSpawner : MonoBehaviour
     {
         private const string StationName = "Unknown Signal";

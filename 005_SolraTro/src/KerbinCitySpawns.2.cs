@@ -55,7 +55,9 @@ namespace SolraTro
 
             Rigidbody rb = bldg.GetComponent<Rigidbody>();
             if (rb == null) rb = bldg.AddComponent<Rigidbody>();
-            rb.isKinematic = false; 
+            // Kinematic so the building stays on its site when bumped, while its relay still gets
+            // the collisions.
+            rb.isKinematic = true;
             rb.mass = 5000f;
 
             // Relay for collision handling
@@ -175,6 +177,10 @@ namespace SolraTro
                 foreach (Renderer rend in bldg.GetComponentsInChildren<Renderer>(true))
                 {
                     rend.enabled = visible;
+                }
+                foreach (Collider col in bldg.GetComponentsInChildren<Collider>(true))
+                {
+                    col.enabled = visible;
                 }
             }
         }

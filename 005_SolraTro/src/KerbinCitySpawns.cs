@@ -73,6 +73,13 @@ namespace SolraTro
             }
         }
 
+        // The buildings hang on the planet, which outlives the flight scene, so they and their
+        // vessel entries go with the spawner.
+        private void OnDestroy()
+        {
+            ClearAllChunks();
+        }
+
         private void ClearAllChunks()
         {
             foreach (var kvp in loadedChunks)
@@ -268,12 +275,6 @@ namespace SolraTro
             controller.modelDirectory = modelDirectory;
             controller.structureVessel = vObj;
 
-            // Buildings saved as destroyed respawn as debris rather than intact models.
-            if (bd.isDestroyed)
-            {
-                controller.SpawnRuins();
-            }
-
             return obj;
         }
     }
@@ -287,6 +288,7 @@ namespace SolraTro
         private CelestialBody kerbin;
         private bool inWater = false;
         private double terrainHeight;
+        private List<GameObject> debris = new List<GameObject>();
 
         private void Start()
         {
@@ -313,6 +315,9 @@ namespace SolraTro
                 else
                 {
                     UpdatePosition();
+                    // Buildings saved as destroyed respawn as debris rather than intact models,
+                    // once placed on their site.
+                    if (data.isDestroyed) SpawnRuins();
                 }
             }
         }
@@ -320,6 +325,12 @@ namespace SolraTro
         private void LateUpdate()
         {
             if (kerbin != null && !inWater) UpdatePosition();
+        }
+
+        // Debris goes with its building when the chunk unloads, so reloads do not pile it up.
+        private void OnDestroy()
+        {
+            foreach (GameObject piece in debris) if (piece != null) Destroy(piece);
         }
 
         private void UpdatePosition()
@@ -387,6 +398,7 @@ namespace SolraTro
 
             GameObject chunkObj = Instantiate(template);
             chunkObj.SetActive(true);
+            debris.Add(chunkObj);
 
             foreach (Transform child in chunkObj.GetComponentsInChildren<Transform>(true))
             {

@@ -114,10 +114,9 @@ namespace WELDERA
 
         private void OnDestroy()
         {
-            if (HighLogic.LoadedSceneIsFlight)
-            {
-                GameEvents.onPartWillDie.Remove(OnPartWillDieHandler);
-            }
+            // Removed whatever scene is loaded by now: a scene change may leave flight before the
+            // part is destroyed, and the handler must not outlive it.
+            GameEvents.onPartWillDie.Remove(OnPartWillDieHandler);
         }
 
         [KSPEvent(guiActive = true, guiName = "Refresh Targets List", category = "Targeting")]
@@ -883,9 +882,10 @@ namespace WELDERA
             float duration = Mathf.Clamp(Mathf.Sqrt(weightLbs) * 0.07f * distanceRatio, 0.8f, 5.0f);
 
             float elapsed = 0f;
-            // The camera's local position is saved so the finally block can restore it even if the
-            // coroutine stops early.
-            Vector3 originalLocalPos = mainCam.transform.localPosition;
+            // Each frame's offset replaces the one before it, and the finally block takes the last
+            // one back even if the coroutine stops early, so overlapping shakes leave the camera
+            // where they found it.
+            Vector3 appliedOffset = Vector3.zero;
 
             try
             {
@@ -898,7 +898,8 @@ namespace WELDERA
 
                     float currentIntensity = Mathf.Lerp(intensity, 0f, elapsed / duration);
                     Vector3 randomOffset = UnityEngine.Random.insideUnitSphere * currentIntensity;
-                    mainCam.transform.localPosition = originalLocalPos + randomOffset;
+                    mainCam.transform.localPosition += randomOffset - appliedOffset;
+                    appliedOffset = randomOffset;
 
                     elapsed += Time.deltaTime;
                     yield return new WaitForEndOfFrame();
@@ -908,7 +909,7 @@ namespace WELDERA
             {
                 if (mainCam != null)
                 {
-                    mainCam.transform.localPosition = originalLocalPos;
+                    mainCam.transform.localPosition -= appliedOffset;
                 }
             }
         }

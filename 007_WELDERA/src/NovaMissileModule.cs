@@ -74,10 +74,9 @@ namespace WELDERA
 
         private void OnDestroy()
         {
-            if (HighLogic.LoadedSceneIsFlight)
-            {
-                GameEvents.onPartWillDie.Remove(OnPartWillDieHandler);
-            }
+            // Removed whatever scene is loaded by now: a scene change may leave flight before the
+            // part is destroyed, and the handler must not outlive it.
+            GameEvents.onPartWillDie.Remove(OnPartWillDieHandler);
         }
 
         private void Update()

@@ -570,6 +570,8 @@ public class TurretController : PartModule
         // s.
         script.lifeTime = (maxRange / speed); 
         script.shooterVessel = vessel;
+        // The trail's material is made for this round alone, so it goes when the round's life ends.
+        Destroy(trail.sharedMaterial, script.lifeTime);
     }
 
     private void OnGUI()

@@ -17,6 +17,8 @@ namespace NorvoRo
             // A draw within 100 EC of the requirement still fires, for example 9950 EC.
             if (drained < RequiredEC - 100)
             {
+                // The charge drawn is handed back, since no wave goes out.
+                part.RequestResource(ecID, -drained);
                 ScreenMessages.PostScreenMessage("⚡ EMP ERROR: INSUFFICIENT CHARGE (10,000 EC REQ)", 3.5f, ScreenMessageStyle.UPPER_LEFT);
                 return;
             }

@@ -199,10 +199,11 @@ public class Part : MonoBehaviour
         var parts = vessel != null ? vessel.parts : new List<Part> { this };
         foreach (var r in parts.SelectMany(p => p.Resources).Where(r => r.resourceName == resourceName))
         {
-            double take = Math.Min(r.amount, demand - got);
+            // A negative demand stores that much, each container up to its maxAmount.
+            double take = demand >= 0 ? Math.Min(r.amount, demand - got) : Math.Max(r.amount - r.maxAmount, demand - got);
             r.amount -= take;
             got += take;
-            if (got >= demand) break;
+            if (demand >= 0 ? got >= demand : got <= demand) break;
         }
         return got;
     }

@@ -35,6 +35,8 @@ namespace UnityEngine.Video
         public delegate void EventHandler(VideoPlayer source);
         public event EventHandler prepareCompleted;
         public event EventHandler loopPointReached;
+        public delegate void ErrorEventHandler(VideoPlayer source, string message);
+        public event ErrorEventHandler errorReceived;
 
         public bool playOnAwake { get; set; } = true;
         public VideoSource source { get; set; }
@@ -50,8 +52,10 @@ namespace UnityEngine.Video
         private int preparedOnFrame = -1;
         private bool playWhenPrepared;
         private float playedFor;
+        private string error;
 
-        /// <summary>Completes on a later frame when the URL names a file, and raises prepareCompleted.</summary>
+        /// <summary>Completes on a later frame when the URL names a file, and raises prepareCompleted; a file
+        /// with no movie header can't be decoded, and raises errorReceived instead.</summary>
         public void Prepare()
         {
             if (isPrepared || preparedOnFrame >= 0) return;
@@ -61,6 +65,7 @@ namespace UnityEngine.Video
                 return;
             }
             length = Mp4Duration(File.ReadAllBytes(url));
+            error = length > 0 ? null : "Can't decode the video at " + url;
             preparedOnFrame = Time.frameCount + 1;
         }
 
@@ -77,6 +82,13 @@ namespace UnityEngine.Video
         {
             if (!isPrepared && preparedOnFrame >= 0 && Time.frameCount >= preparedOnFrame)
             {
+                if (error != null)
+                {
+                    preparedOnFrame = -1;
+                    Debug.LogError("VideoPlayer " + error);
+                    errorReceived?.Invoke(this, error);
+                    return;
+                }
                 isPrepared = true;
                 prepareCompleted?.Invoke(this);
                 if (playWhenPrepared) Play();

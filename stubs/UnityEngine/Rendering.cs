@@ -65,6 +65,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
 
         public Material[] sharedMaterials { get { return shared.ToArray(); } set { shared = value.ToArray(); instanced = false; } }
+        public Material sharedMaterial { get { return shared.FirstOrDefault(); } }
 
         /// <summary>The first read makes per-renderer copies, named "(Instance)", as the engine does.</summary>
         public Material[] materials
