@@ -272,7 +272,7 @@ public class TurretController : PartModule
         // Relative velocity is used because SpawnSingleBullet adds the shooter's srf_velocity to
         // every round.
         Vector3 relativeTargetVel = target.GetSrfVelocity() - vessel.GetSrfVelocity();
-        Vector3 targetAccel = (Vector3)target.acceleration;
+        Vector3 targetAccel = target.acceleration;
         Vector3 gravity = FlightGlobals.currentMainBody != null ? (Vector3)FlightGlobals.getGeeForceAtPosition(shooterPos) : Vector3.zero;
 
         // Attempt 0: Direct Ballistic Arc
@@ -568,7 +568,7 @@ public class TurretController : PartModule
         script.damage = powerOfDestruction;
         // The lifetime is the time to cover maxRange at muzzle speed. 20000 / 600 gives about 33.3
         // s.
-        script.lifeTime = (maxRange / speed); 
+        script.lifeTime = maxRange / speed; 
         script.shooterVessel = vessel;
         // The trail's material is made for this round alone, so it goes when the round's life ends.
         Destroy(trail.sharedMaterial, script.lifeTime);
@@ -647,7 +647,7 @@ public class TurretBullet : MonoBehaviour
 
         if (FlightGlobals.currentMainBody != null)
         {
-            Vector3 gravityForce = (Vector3)FlightGlobals.getGeeForceAtPosition(transform.position);
+            Vector3 gravityForce = FlightGlobals.getGeeForceAtPosition(transform.position);
             rb.AddForce(gravityForce, ForceMode.Acceleration); 
         }
 

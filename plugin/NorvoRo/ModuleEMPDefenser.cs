@@ -48,7 +48,7 @@ namespace NorvoRo
                 // explicitly.
                 if (target != null)
                 {
-                    FXMonger.Explode(part, (Vector3d)target.transform.position, 20); 
+                    FXMonger.Explode(part, target.transform.position, 20); 
                     WantedLevelManager.ActiveChasers.Remove(target);
                     UnityEngine.Object.Destroy(target);
                 }

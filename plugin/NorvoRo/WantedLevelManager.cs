@@ -155,7 +155,7 @@ namespace NorvoRo
 
             // A stationary vessel normalizes to a near-zero vector, which cannot place the spawn
             // point.
-            Vector3 forwardDir = (Vector3)target.srf_velocity.normalized;
+            Vector3 forwardDir = target.srf_velocity.normalized;
             // If the vessel isn't moving, use its physical forward vector instead
             if (forwardDir.sqrMagnitude < 0.1f) forwardDir = target.transform.forward;
 
@@ -172,7 +172,7 @@ namespace NorvoRo
             // up vector.
             Vector3 planetUp = Vector3.up;
             if (FlightGlobals.currentMainBody != null)
-                planetUp = (Vector3)(headOnPos - FlightGlobals.currentMainBody.position).normalized;
+                planetUp = (headOnPos - FlightGlobals.currentMainBody.position).normalized;
 
             // 180-degree horizontal flip to look directly into the eye of the vessel
             Quaternion headOnRot = Quaternion.LookRotation(flightDir, planetUp) * Quaternion.Euler(0f, 180f, 180f);
@@ -290,7 +290,7 @@ namespace NorvoRo
             float currentFlightSpeed = Mathf.Max(BaseSpeed, playerSpeed + SpeedAdvantage);
 
             Vector3 toTarget = (targetPosition - transform.position).normalized;
-            Vector3 surfaceUp = (Vector3)(transform.position - FlightGlobals.currentMainBody.position).normalized;
+            Vector3 surfaceUp = (transform.position - FlightGlobals.currentMainBody.position).normalized;
             Quaternion targetRot = Quaternion.LookRotation(toTarget, surfaceUp) * Quaternion.Euler(0f, 180f, 180f);
             
             // With a 0.02 s physics step the blend factor is 0.8, so the chaser turns almost fully
@@ -315,7 +315,7 @@ namespace NorvoRo
                     // The impulse goes along the chaser's flight axis at the first contact point.
                     collision.rigidbody.AddForceAtPosition(-transform.forward * 50000000f, collision.contacts[0].point, ForceMode.Impulse);
                 }
-                FXMonger.Explode(collidedPart, (Vector3d)collision.contacts[0].point, 30);
+                FXMonger.Explode(collidedPart, collision.contacts[0].point, 30);
                 collidedPart.Die();
             }
         }

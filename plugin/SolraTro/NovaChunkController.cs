@@ -43,7 +43,7 @@ namespace SolraTro
                 // Tilts the model's up axis onto the local surface normal so it stands upright
                 // wherever it sits on the sphere; the shared Y spin is applied after, around that
                 // tilted up axis.
-                Quaternion alignRot = Quaternion.FromToRotation(Vector3.up, (Vector3)surfaceNormal);
+                Quaternion alignRot = Quaternion.FromToRotation(Vector3.up, surfaceNormal);
                 Quaternion spinRot = Quaternion.Euler(0f, KerbinCitySpawns.globalModelRotationY, 0f);
                 bldg.transform.rotation = alignRot * spinRot;
             }

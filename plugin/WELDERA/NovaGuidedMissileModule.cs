@@ -467,7 +467,7 @@ namespace WELDERA
 
             ScreenMessages.PostScreenMessage(
                 "<size=22><color=#FF9900><b>MISSILE LAUNCHED!</b>\n" +
-                "Target: <b>" + (activeTargetDisplay) + "</b> | " + modeText + "</color></size>",
+                "Target: <b>" + activeTargetDisplay + "</b> | " + modeText + "</color></size>",
                 5.0f,
                 ScreenMessageStyle.UPPER_LEFT);
         }
@@ -556,7 +556,7 @@ namespace WELDERA
             {
                 // "Up" is the direction from the body's centre to the part, so the climb follows
                 // local vertical anywhere on the planet.
-                upVector = (Vector3)((Vector3d)part.transform.position - mainBody.position).normalized;
+                upVector = ((Vector3d)part.transform.position - mainBody.position).normalized;
             }
 
             if (part.rb != null)
@@ -613,7 +613,7 @@ namespace WELDERA
                             SpawnTeleportSmokeEffect(part.transform.position);
                             // The vessel and the rigidbody are both moved, so the physics body
                             // does not pull the vessel back to where it was.
-                            part.vessel.SetPosition((Vector3d)targetPos);
+                            part.vessel.SetPosition(targetPos);
                             part.rb.position = targetPos;
                             SpawnTeleportSmokeEffect(targetPos);
                             SpawnSingleExplosion(targetPos, 35f);
@@ -789,7 +789,7 @@ namespace WELDERA
             }
             if (anchor == null) return;
 
-            FXMonger.Explode(anchor, (Vector3d)pos, (double)scale);
+            FXMonger.Explode(anchor, pos, scale);
         }
 
         private void SpawnTeleportSmokeEffect(Vector3 pos)
@@ -817,7 +817,7 @@ namespace WELDERA
                 emission.rateOverTime = 0f;
                 emission.SetBursts(new ParticleSystem.Burst[]
                 {
-                    new ParticleSystem.Burst(0.0f, (short)75)
+                    new ParticleSystem.Burst(0.0f, 75)
                 });
 
                 var shape = ps.shape;
@@ -859,7 +859,7 @@ namespace WELDERA
 
         private IEnumerator TriggerCameraShake(Vector3 explosionPos, float weightLbs)
         {
-            Camera mainCam = UnityEngine.Camera.main;
+            Camera mainCam = Camera.main;
             if (mainCam == null)
             {
                 yield break;

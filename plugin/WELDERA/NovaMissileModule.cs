@@ -428,7 +428,7 @@ namespace WELDERA
 
             if (hostPart == null) return;
 
-            FXMonger.Explode(hostPart, (Vector3d)pos, (double)scale);
+            FXMonger.Explode(hostPart, pos, scale);
         }
 
         private Part GetValidHostPart()
