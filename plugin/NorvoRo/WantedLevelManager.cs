@@ -43,10 +43,9 @@ namespace NorvoRo
 
         private void OnBuildingDestroyed(DestructibleBuilding building)
         {
-            Vessel activeVessel = FlightGlobals.ActiveVessel;
             // Collapses are ignored once the active vessel is gone or not commandable, so debris
             // falling after a crash adds nothing.
-            if (!IsVesselAliveAndCommandable(activeVessel)) return;
+            if (!IsVesselAliveAndCommandable(FlightGlobals.ActiveVessel)) return;
             RegisterDestruction("FACILITY / STRUCTURE DESTROYED");
         }
 

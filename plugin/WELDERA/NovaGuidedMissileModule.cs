@@ -174,8 +174,7 @@ namespace WELDERA
                 });
             }
 
-            List<Vessel> allVessels = FlightGlobals.Vessels;
-            foreach (Vessel v in allVessels)
+            foreach (Vessel v in FlightGlobals.Vessels)
             {
                 // The missile's own vessel is skipped so it can never pick itself as a target.
                 if (v == null || v == part.vessel) continue;

@@ -319,14 +319,13 @@ namespace WELDERA
             SetEngineEffectsState(false);
 
             Vector3 epicenter = part.transform.position;
-            float currentPackageExplosive = lbsvalue;
 
             // Log this explosion so that blasts close in time add up
             activeExplosions.Add(new ExplosionData
             {
                 position = epicenter,
                 radius = explosionradius,
-                effectivePower = currentPackageExplosive,
+                effectivePower = lbsvalue,
                 time = Time.time
             });
 
