@@ -56,15 +56,15 @@ namespace JebediahArchives
 
             Color oldBgColor = GUI.backgroundColor;
             GUI.backgroundColor = new Color(0.8f, 0.3f, 0.2f);
-            GUIStyle flightButtonStyle = new GUIStyle(GUI.skin.button)
+            GUIStyle mainButtonStyle = new GUIStyle(GUI.skin.button)
             {
                 fontStyle = FontStyle.Bold,
                 fontSize = 15,
                 alignment = TextAnchor.MiddleCenter
             };
-            flightButtonStyle.normal.textColor = Color.yellow;
+            mainButtonStyle.normal.textColor = Color.yellow;
 
-            if (GUI.Button(mainButtonRect, "KERBIN ARCHIVES", flightButtonStyle))
+            if (GUI.Button(mainButtonRect, "KERBIN ARCHIVES", mainButtonStyle))
             {
                 showWindow = !showWindow;
             }

@@ -360,9 +360,9 @@ namespace WELDERA
                 return;
 
             bool modifierHeld = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-            bool padThreeDown = Input.GetKeyDown(KeyCode.Alpha3) || Input.GetKeyDown(KeyCode.Keypad3);
+            bool threeKeyDown = Input.GetKeyDown(KeyCode.Alpha3) || Input.GetKeyDown(KeyCode.Keypad3);
 
-            if (modifierHeld && padThreeDown)
+            if (modifierHeld && threeKeyDown)
             {
                 // Only the first unlaunched missile in the vessel's part order answers the key
                 // combination, so repeated presses launch the missiles one at a time in that

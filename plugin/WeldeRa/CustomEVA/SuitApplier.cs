@@ -318,13 +318,13 @@ namespace WeldeRa.CustomEVA
                     SuitLibrary.SetSuit(kerbal.name, null);
 
                 // Sorted so buttons keep a stable order between frames.
-                foreach (var id2 in SuitLibrary.Suits.Keys.OrderBy(k => k))
+                foreach (var suitId in SuitLibrary.Suits.Keys.OrderBy(k => k))
                 {
                     // Case-insensitive to match the suit dictionary, since a saved id may differ
                     // in case from the file name.
-                    bool on = string.Equals(current, id2, StringComparison.OrdinalIgnoreCase);
-                    if (GUILayout.Toggle(on, SuitLibrary.Pretty(id2), GUI.skin.button) && !on)
-                        SuitLibrary.SetSuit(kerbal.name, id2);
+                    bool on = string.Equals(current, suitId, StringComparison.OrdinalIgnoreCase);
+                    if (GUILayout.Toggle(on, SuitLibrary.Pretty(suitId), GUI.skin.button) && !on)
+                        SuitLibrary.SetSuit(kerbal.name, suitId);
                 }
 
                 GUILayout.EndHorizontal();
