@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace WELDERA
 {
-    public partial class NovaGuidedMissileModule : PartModule
+    public class NovaGuidedMissileModule : PartModule
     {
         [KSPField(isPersistant = true, guiActive = true, guiName = "KSC Facility Target")]
         [UI_FloatRange(minValue = 0f, maxValue = 1f, stepIncrement = 1f)]
