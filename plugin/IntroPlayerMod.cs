@@ -45,10 +45,10 @@ public class IntroPlayerMod : MonoBehaviour
             return;
         }
 
-        // 1. Create a solid black background camera immediately on boot
+        // Create a solid black background camera immediately on boot
         CreateBlackScreenCamera();
 
-        // 2. Delay the actual video loading/playback by 2.5 seconds
+        // Delay the actual video loading/playback by 2.5 seconds
         StartCoroutine(DelayedVideoStartup(2.5f));
     }
 

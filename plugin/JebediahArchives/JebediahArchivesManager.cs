@@ -224,7 +224,7 @@ namespace JebediahArchives
 
             GUILayout.Space(10);
 
-            // 2. Navigācijas josla
+            // Navigācijas josla
             if (currentUnlockedList.Count > 0)
             {
                 GUILayout.BeginHorizontal();

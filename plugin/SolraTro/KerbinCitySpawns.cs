@@ -233,7 +233,7 @@ namespace SolraTro
             GameObject obj = Instantiate(template);
             obj.SetActive(true);
 
-            // Physics Layers Fix (15 = Parts)
+            // Physics layers (15 = Parts)
             foreach (Transform child in obj.GetComponentsInChildren<Transform>(true))
             {
                 // Every child, including inactive ones, is moved to layer 15 so vessels can
@@ -246,7 +246,7 @@ namespace SolraTro
             // LateUpdate still re-places it each frame.
             if (kerbin != null) obj.transform.SetParent(kerbin.transform);
 
-            // 1. PRE-INITIALIZE VESSEL
+            // PRE-INITIALIZE VESSEL
             if (obj.GetComponent<Collider>() == null) obj.AddComponent<BoxCollider>();
             
             Rigidbody rb = obj.GetComponent<Rigidbody>();
@@ -266,7 +266,7 @@ namespace SolraTro
             // Now it's safe to add it to the loaded list
             if (FlightGlobals.Vessels != null && !FlightGlobals.Vessels.Contains(vObj)) FlightGlobals.Vessels.Add(vObj);
 
-            // 2. ADD CONTROLLER
+            // ADD CONTROLLER
             NovaBuildingController controller = obj.AddComponent<NovaBuildingController>();
             controller.data = bd;
             // Must match the file name built in LoadChunk, since SaveChunkState rewrites that

@@ -84,20 +84,20 @@ namespace WELDERA
             // SELECTIVE SINGLE-LAUNCH INTERCEPTOR: Alt + 3 or Numpad Plus
             if (HighLogic.LoadedSceneIsFlight && FlightGlobals.ready && part.vessel == FlightGlobals.ActiveVessel)
             {
-                // 1. Ensure we only execute the single-launch query ONCE per single key press
+                // Ensure we only execute the single-launch query ONCE per single key press
                 if (lastLaunchFrame == Time.frameCount) return;
 
-                // 2. Check both Alt keys
+                // Check both Alt keys
                 bool isAltModifier = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
 
                 if (isAltModifier)
                 {
-                    // 3. Check for Key '3' OR Numpad '+' triggers
+                    // Check for Key '3' OR Numpad '+' triggers
                     bool isKeyTriggered = Input.GetKeyDown(KeyCode.Alpha3) || Input.GetKeyDown(KeyCode.KeypadPlus);
 
                     if (isKeyTriggered)
                     {
-                        // 4. Interlock: Find the first missile in the vessel that has not been launched yet
+                        // Interlock: Find the first missile in the vessel that has not been launched yet
                         NovaMissileModule nextMissile = GetFirstUnlaunchedMissile();
 
                         // Every module checks the same key press, but only the first unlaunched

@@ -12,14 +12,14 @@ namespace WeldeRa
 
         public void Start()
         {
-            // 1. Check if the station already exists in this save
+            // Check if the station already exists in this save
             if (CheckIfStationExists())
             {
                 Debug.Log("[WELDERA] Jool Station already exists in this save.");
                 return;
             }
 
-            // 2. If it doesn't exist, build it
+            // If it doesn't exist, build it
             SpawnStation();
         }
 
@@ -53,11 +53,11 @@ namespace WeldeRa
             ConfigNode craftNode = ConfigNode.Load(craftPath);
             if (craftNode == null) return;
 
-            // 3. Find the Jool Body
+            // Find the Jool Body
             CelestialBody jool = FlightGlobals.Bodies.Find(b => b.bodyName == "Jool");
             if (jool == null) return;
 
-            // 4. Build the VESSEL Wrapper Node
+            // Build the VESSEL Wrapper Node
             ConfigNode vesselNode = new ConfigNode("VESSEL");
             vesselNode.AddValue("pid", Guid.NewGuid().ToString("N"));
             vesselNode.AddValue("name", StationName); // Using our variable here
@@ -66,14 +66,14 @@ namespace WeldeRa
             vesselNode.AddValue("landed", "False");
             vesselNode.AddValue("splashed", "False");
 
-            // 5. Discovery Phase (Shows up as "Mysterious", map marker, and bypasses Deep Space Network rules)
+            // Discovery Phase (Shows up as "Mysterious", map marker, and bypasses Deep Space Network rules)
             ConfigNode discoverNode = new ConfigNode("DISCOVERY");
             discoverNode.AddValue("state", "1"); 
             discoverNode.AddValue("lastObservedTime", Planetarium.GetUniversalTime());
             discoverNode.AddValue("size", "4"); 
             vesselNode.AddNode(discoverNode);
 
-            // 6. Orbit Parameters (Placed 500,000,000 meters above Jool's surface)
+            // Orbit Parameters (Placed 500,000,000 meters above Jool's surface)
             double targetAltitude = 500000000.0;
             // The semi-major axis is measured from Jool's centre, so the radius is added to reach
             // the altitude. With a 6,000,000 m radius this gives 506,000,000 m.
@@ -92,7 +92,7 @@ namespace WeldeRa
             orbitNode.AddValue("REF", jool.flightGlobalsIndex); 
             vesselNode.AddNode(orbitNode);
 
-            // 7. Convert the .craft PARTs into .sfs PROTOPARTs
+            // Convert the .craft PARTs into .sfs PROTOPARTs
             uint uidCounter = 1000;
 
             foreach (ConfigNode craftPart in craftNode.nodes)
@@ -139,7 +139,7 @@ namespace WeldeRa
                 vesselNode.AddNode(protoPartNode);
             }
 
-            // 8. Build the ProtoVessel and add it to the save
+            // Build the ProtoVessel and add it to the save
             ProtoVessel protoVessel = new ProtoVessel(vesselNode, HighLogic.CurrentGame);
             // The station is only added to the save's proto-vessel list and is not loaded into the
             // scene here.
